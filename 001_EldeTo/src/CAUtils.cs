@@ -44,9 +44,9 @@ namespace EldeTo
         {
             CCertRequest CertRequest = new CCertRequest();
            
-            // The CA type is read as a long and converted to ENUM_CATYPES through the dynamic COM
-            // return value, so the enum order has to match the numbering the CA reports.
-            return CertRequest.GetCAProperty(
+            // The CA type is read as a long and cast to ENUM_CATYPES, so the enum order has to
+            // match the numbering the CA reports.
+            return (ENUM_CATYPES)CertRequest.GetCAProperty(
                 CAConfig,
                 CrPropCatype,
                 0,

@@ -16,6 +16,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Win32.SafeHandles;
 using static EldeTo.X509Certificates.X509Certificate2ExtensionMethods;
 using static EldeTo.X509Certificates.X509CertificateExtensionMethods;
+using X509KeyUsageFlags = CERTENROLLLib.X509KeyUsageFlags;
 
 namespace EldeTo
 {
@@ -144,34 +145,34 @@ namespace EldeTo
         {
             CX509PrivateKey key = CreatePrivateKeyForSSLCertificate(providerType, keyLength);
 
-            CObjectId hashObjectId = (CObjectId)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2000-217d-11da-b2a4-000e7bbb2b09")));
+            CObjectId hashObjectId = new CObjectId();
             hashObjectId.InitializeFromAlgorithmName(ObjectIdGroupId.XCN_CRYPT_HASH_ALG_OID_GROUP_ID,
                                                      ObjectIdPublicKeyFlags.XCN_CRYPT_OID_INFO_PUBKEY_ANY,
                                                      AlgorithmFlags.AlgorithmFlagsNone,
                                                     "SHA256");
             
-            CX509ExtensionKeyUsage        eku = (CX509ExtensionKeyUsage)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e200f-217d-11da-b2a4-000e7bbb2b09")));
+            CX509ExtensionKeyUsage        eku = new CX509ExtensionKeyUsage();
             eku.InitializeEncode(X509KeyUsageFlags.XCN_CERT_DIGITAL_SIGNATURE_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_ENCIPHERMENT_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_AGREEMENT_KEY_USAGE);
 
-            CObjectId                 objectId1 = (CObjectId)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2000-217d-11da-b2a4-000e7bbb2b09")));
+            CObjectId                 objectId1 = new CObjectId();
             // 1.3.6.1.5.5.7.3.1 is server authentication and 1.3.6.1.5.5.7.3.2 is client
             // authentication.
             objectId1.InitializeFromValue("1.3.6.1.5.5.7.3.1");
-            CObjectId                 objectId2 = (CObjectId)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2000-217d-11da-b2a4-000e7bbb2b09")));
+            CObjectId                 objectId2 = new CObjectId();
             objectId2.InitializeFromValue("1.3.6.1.5.5.7.3.2");
-            CObjectIds                 objectIds = (CObjectIds)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2001-217d-11da-b2a4-000e7bbb2b09")));
+            CObjectIds                 objectIds = new CObjectIds();
             objectIds.Add(objectId1);
             objectIds.Add(objectId2);
-            CX509ExtensionEnhancedKeyUsage      enchancedKeyUsage = (CX509ExtensionEnhancedKeyUsage)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884E2010-217D-11DA-B2A4-000E7BBB2B09")));
+            CX509ExtensionEnhancedKeyUsage      enchancedKeyUsage = new CX509ExtensionEnhancedKeyUsage();
             enchancedKeyUsage.InitializeEncode(objectIds);
 
-            CX509ExtensionAlternativeNames altName = (CX509ExtensionAlternativeNames)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2015-217d-11da-b2a4-000e7bbb2b09")));
-            CAlternativeNames               tmpNames = (CAlternativeNames)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884E2014-217D-11DA-B2A4-000E7BBB2B09")));
+            CX509ExtensionAlternativeNames altName = new CX509ExtensionAlternativeNames();
+            CAlternativeNames               tmpNames = new CAlternativeNames();
                 
             // An empty altNames list still adds an empty SAN extension. A null list throws.
             foreach(string s in altNames)
             {
-                CAlternativeName tmpAlt = (CAlternativeName)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2013-217d-11da-b2a4-000e7bbb2b09")));
+                CAlternativeName tmpAlt = new CAlternativeName();
                 tmpAlt.InitializeFromString(AlternativeNameType.XCN_CERT_ALT_NAME_DNS_NAME, s);
 
                 tmpNames.Add(tmpAlt);
@@ -179,7 +180,7 @@ namespace EldeTo
             altName.InitializeEncode(tmpNames);
 
             // create a new certificate request and initialize it from the private key in the machine context
-            CX509CertificateRequestCertificate cert = (CX509CertificateRequestCertificate)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2043-217d-11da-b2a4-000e7bbb2b09")));
+            CX509CertificateRequestCertificate cert = new CX509CertificateRequestCertificate();
             // The empty template string creates a request without template extensions. The key
             // must already exist, because CreatePrivateKeyForSSLCertificate calls Create.
             cert.InitializeFromPrivateKey(X509CertificateEnrollmentContext.ContextMachine, key, "");
@@ -236,14 +237,14 @@ namespace EldeTo
         {
             CX509PrivateKey key = CreatePrivateKeyForSSLCertificate(providerType, keyLength);
 
-            CX509CertificateRequestPkcs10 pkcs10 = (CX509CertificateRequestPkcs10)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2042-217d-11da-b2a4-000e7bbb2b09")));
+            CX509CertificateRequestPkcs10 pkcs10 = new CX509CertificateRequestPkcs10();
             // Passing the template name makes CertEnroll pre-populate extensions from the
             // template. That is why each Add below tolerates a duplicate.
             pkcs10.InitializeFromPrivateKey(X509CertificateEnrollmentContext.ContextMachine, key, CATemplate);
 
             try
             {
-                CX509ExtensionKeyUsage eku = (CX509ExtensionKeyUsage)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e200f-217d-11da-b2a4-000e7bbb2b09")));
+                CX509ExtensionKeyUsage eku = new CX509ExtensionKeyUsage();
                 eku.InitializeEncode(X509KeyUsageFlags.XCN_CERT_DIGITAL_SIGNATURE_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_NON_REPUDIATION_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_ENCIPHERMENT_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_DATA_ENCIPHERMENT_KEY_USAGE);
 
                 pkcs10.X509Extensions.Add((CX509Extension)eku);
@@ -259,9 +260,9 @@ namespace EldeTo
 
             try
             {
-                CObjectId objectId = (CObjectId)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2000-217d-11da-b2a4-000e7bbb2b09")));
-                CObjectIds objectIds = (CObjectIds)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2001-217d-11da-b2a4-000e7bbb2b09")));
-                CX509ExtensionEnhancedKeyUsage enchancedKeyUsage = (CX509ExtensionEnhancedKeyUsage)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884E2010-217D-11DA-B2A4-000E7BBB2B09")));
+                CObjectId objectId = new CObjectId();
+                CObjectIds objectIds = new CObjectIds();
+                CX509ExtensionEnhancedKeyUsage enchancedKeyUsage = new CX509ExtensionEnhancedKeyUsage();
 
                 objectId.InitializeFromValue("1.3.6.1.5.5.7.3.1"); // Server auth
                 objectIds.Add(objectId);
@@ -277,12 +278,12 @@ namespace EldeTo
 
             try
             {
-                CX509ExtensionAlternativeNames altName = (CX509ExtensionAlternativeNames)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2015-217d-11da-b2a4-000e7bbb2b09")));
-                CAlternativeNames tmpNames = (CAlternativeNames)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884E2014-217D-11DA-B2A4-000E7BBB2B09")));
+                CX509ExtensionAlternativeNames altName = new CX509ExtensionAlternativeNames();
+                CAlternativeNames tmpNames = new CAlternativeNames();
 
                 foreach (string s in altNames)
                 {
-                    CAlternativeName tmpAlt = (CAlternativeName)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e2013-217d-11da-b2a4-000e7bbb2b09")));
+                    CAlternativeName tmpAlt = new CAlternativeName();
                     tmpAlt.InitializeFromString(AlternativeNameType.XCN_CERT_ALT_NAME_DNS_NAME, s);
 
                     tmpNames.Add(tmpAlt);
@@ -320,7 +321,7 @@ namespace EldeTo
 
             // Get the certificate by request id
             int requestId = certRequest.GetRequestId();
-            ICertRequest2 tmpCert = (ICertRequest2)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("98aff3f0-5524-11d0-8812-00a0c903b83c")));
+            ICertRequest2 tmpCert = (ICertRequest2)new CCertRequest();
             // A fresh request object retrieves the issued certificate by its id. CR_OUT_CHAIN
             // returns a PKCS#7 with the chain, so InstallResponse can link it to the pending key.
             tmpCert.RetrievePending(requestId, CAConfig);
@@ -387,9 +388,8 @@ namespace EldeTo
         public void SetPrivateKeyAccessRightReadForTheUser(string thumbprint, string user)
         {
             NTAccount account = null;
-            // Names starting with ".\" are resolved against the local machine account. A user
-            // string shorter than two characters makes Substring throw.
-            if (user.Substring(0, 2) == @".\")
+            // Names starting with ".\" are resolved against the local machine account.
+            if (user.StartsWith(@".\"))
                 account = new NTAccount(Environment.MachineName, user.Substring(2)); // Security Identification (SID)
             else
                 account = new NTAccount(user); // Security Identification (SID)
@@ -564,7 +564,7 @@ namespace EldeTo
             }
 
             // create new key with the requested provider and length
-            CX509PrivateKey key = (CX509PrivateKey)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("884e200c-217d-11da-b2a4-000e7bbb2b09")));
+            CX509PrivateKey key = new CX509PrivateKey();
             key.ProviderName = providerName;
             key.MachineContext = true;   // here we want to create a machine key, not user key
             key.Length = keyLength;      // defines the size of the key
@@ -681,8 +681,7 @@ namespace EldeTo
                 Asn1Tag t = sequenceReader.PeekTag();
 
                 // Only the context-specific tag numbers are examined. Tag 2 is dNSName and tag 7
-                // is iPAddress in GeneralName. Other name kinds are not read, so the loop only
-                // advances past entries with those two tag values.
+                // is iPAddress in GeneralName. Other name kinds are skipped.
                 switch (t.TagValue)
                 {
                     case 2: // DNS Name
@@ -701,6 +700,9 @@ namespace EldeTo
                                 ipAdresses.Add(new System.Net.IPAddress(ip.ToArray()).ToString());
                             break;
                         }
+                    default:
+                        sequenceReader.ReadEncodedValue();
+                        break;
                 }
             }
         }
