@@ -80,7 +80,12 @@ namespace Security.Tests
         {
             var cert = new X509Certificate2(ProxyPfx, ProxyPfxPassword);
             // The certificate's alternative names start with an e-mail address.
-            Func<string, bool> check = host => Task.Run(() => CertificateUtils.CheckServerIdentity(cert, host)).Wait(10000) && CertificateUtils.CheckServerIdentity(cert, host);
+            Func<string, bool> check = host =>
+            {
+                var task = Task.Run(() => CertificateUtils.CheckServerIdentity(cert, host));
+                Assert.True(task.Wait(10000), "CheckServerIdentity hangs for " + host);
+                return task.Result;
+            };
 
             Assert.True(check("PROXY.example.test"));
             Assert.True(check("www.example.org"));
