@@ -151,8 +151,8 @@ namespace EldeTo
                                                      AlgorithmFlags.AlgorithmFlagsNone,
                                                     "SHA256");
             
-            CX509ExtensionKeyUsage        eku = new CX509ExtensionKeyUsage();
-            eku.InitializeEncode(X509KeyUsageFlags.XCN_CERT_DIGITAL_SIGNATURE_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_ENCIPHERMENT_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_AGREEMENT_KEY_USAGE);
+            CX509ExtensionKeyUsage        keyUsage = new CX509ExtensionKeyUsage();
+            keyUsage.InitializeEncode(X509KeyUsageFlags.XCN_CERT_DIGITAL_SIGNATURE_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_ENCIPHERMENT_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_AGREEMENT_KEY_USAGE);
 
             CObjectId                 objectId1 = new CObjectId();
             // 1.3.6.1.5.5.7.3.1 is server authentication and 1.3.6.1.5.5.7.3.2 is client
@@ -163,8 +163,8 @@ namespace EldeTo
             CObjectIds                 objectIds = new CObjectIds();
             objectIds.Add(objectId1);
             objectIds.Add(objectId2);
-            CX509ExtensionEnhancedKeyUsage      enchancedKeyUsage = new CX509ExtensionEnhancedKeyUsage();
-            enchancedKeyUsage.InitializeEncode(objectIds);
+            CX509ExtensionEnhancedKeyUsage      enhancedKeyUsage = new CX509ExtensionEnhancedKeyUsage();
+            enhancedKeyUsage.InitializeEncode(objectIds);
 
             CX509ExtensionAlternativeNames altName = new CX509ExtensionAlternativeNames();
             CAlternativeNames               tmpNames = new CAlternativeNames();
@@ -194,8 +194,8 @@ namespace EldeTo
             cert.NotBefore = DateTime.Now.ToUniversalTime(); // this cert is valid from today
             cert.NotAfter = cert.NotBefore + TimeSpan.FromDays(daysToExpiration);
 
-            cert.X509Extensions.Add((CX509Extension)eku);
-            cert.X509Extensions.Add((CX509Extension)enchancedKeyUsage);
+            cert.X509Extensions.Add((CX509Extension)keyUsage);
+            cert.X509Extensions.Add((CX509Extension)enhancedKeyUsage);
             cert.X509Extensions.Add((CX509Extension)altName);
             
             cert.HashAlgorithm = hashObjectId; 
@@ -205,12 +205,12 @@ namespace EldeTo
             IX509Enrollment2 certEnroll = (IX509Enrollment2) new CX509Enrollment();
             certEnroll.InitializeFromRequest(cert);
             certEnroll.CertificateFriendlyName = friendlyName;
-            string enrolledSecondary = certEnroll.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64);
+            string encodedCertificate = certEnroll.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64);
             // AllowUntrustedCertificate is needed because a self-signed certificate does not chain
             // to any trusted root at install time.
             certEnroll.InstallResponse(
                 InstallResponseRestrictionFlags.AllowUntrustedCertificate,
-                enrolledSecondary,
+                encodedCertificate,
                 EncodingType.XCN_CRYPT_STRING_BASE64,
                 "");
 
@@ -244,10 +244,10 @@ namespace EldeTo
 
             try
             {
-                CX509ExtensionKeyUsage eku = new CX509ExtensionKeyUsage();
-                eku.InitializeEncode(X509KeyUsageFlags.XCN_CERT_DIGITAL_SIGNATURE_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_NON_REPUDIATION_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_ENCIPHERMENT_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_DATA_ENCIPHERMENT_KEY_USAGE);
+                CX509ExtensionKeyUsage keyUsage = new CX509ExtensionKeyUsage();
+                keyUsage.InitializeEncode(X509KeyUsageFlags.XCN_CERT_DIGITAL_SIGNATURE_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_NON_REPUDIATION_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_KEY_ENCIPHERMENT_KEY_USAGE | X509KeyUsageFlags.XCN_CERT_DATA_ENCIPHERMENT_KEY_USAGE);
 
-                pkcs10.X509Extensions.Add((CX509Extension)eku);
+                pkcs10.X509Extensions.Add((CX509Extension)keyUsage);
             }
             catch (COMException ex)
             {
@@ -262,13 +262,13 @@ namespace EldeTo
             {
                 CObjectId objectId = new CObjectId();
                 CObjectIds objectIds = new CObjectIds();
-                CX509ExtensionEnhancedKeyUsage enchancedKeyUsage = new CX509ExtensionEnhancedKeyUsage();
+                CX509ExtensionEnhancedKeyUsage enhancedKeyUsage = new CX509ExtensionEnhancedKeyUsage();
 
                 objectId.InitializeFromValue("1.3.6.1.5.5.7.3.1"); // Server auth
                 objectIds.Add(objectId);
-                enchancedKeyUsage.InitializeEncode(objectIds);
+                enhancedKeyUsage.InitializeEncode(objectIds);
 
-                pkcs10.X509Extensions.Add((CX509Extension)enchancedKeyUsage);
+                pkcs10.X509Extensions.Add((CX509Extension)enhancedKeyUsage);
             }
             catch (COMException ex)
             {
@@ -321,12 +321,12 @@ namespace EldeTo
 
             // Get the certificate by request id
             int requestId = certRequest.GetRequestId();
-            ICertRequest2 tmpCert = (ICertRequest2)new CCertRequest();
+            ICertRequest2 pendingRequest = (ICertRequest2)new CCertRequest();
             // A fresh request object retrieves the issued certificate by its id. CR_OUT_CHAIN
             // returns a PKCS#7 with the chain, so InstallResponse can link it to the pending key.
-            tmpCert.RetrievePending(requestId, CAConfig);
+            pendingRequest.RetrievePending(requestId, CAConfig);
 
-            string base64Enc = tmpCert.GetCertificate(CR_OUT_BASE64 | CR_OUT_CHAIN);
+            string base64Enc = pendingRequest.GetCertificate(CR_OUT_BASE64 | CR_OUT_CHAIN);
 
             // Now install the certificate in the local machine store
             IX509Enrollment2 enr2 = (IX509Enrollment2)new CX509Enrollment();
@@ -424,9 +424,9 @@ namespace EldeTo
                     {
                         // "Security Descr" is the NCrypt property name for the key's security
                         // descriptor. Only the DACL part is requested and written back.
-                        var ssv = NativeCryptUtils.NCryptGetProperty(h, "Security Descr", NativeCryptUtils.NCryptGetPropertyFlags.DACL_SECURITY_INFORMATION);
+                        var securityDescriptor = NativeCryptUtils.NCryptGetProperty(h, "Security Descr", NativeCryptUtils.NCryptGetPropertyFlags.DACL_SECURITY_INFORMATION);
 
-                        var sd = new RawSecurityDescriptor(ssv, 0);
+                        var sd = new RawSecurityDescriptor(securityDescriptor, 0);
 
                         // The existing DACL is copied so that AddAccess merges the new ACE with
                         // the current entries instead of replacing them.
@@ -439,16 +439,16 @@ namespace EldeTo
                             InheritanceFlags.None,
                             PropagationFlags.None);
 
-                        var daclSize = new byte[dacl.BinaryLength];
-                        dacl.GetBinaryForm(daclSize, 0);
-                        sd.DiscretionaryAcl = new RawAcl(daclSize, 0);
+                        var daclBytes = new byte[dacl.BinaryLength];
+                        dacl.GetBinaryForm(daclBytes, 0);
+                        sd.DiscretionaryAcl = new RawAcl(daclBytes, 0);
                         // Marking the DACL protected stops inherited ACEs from being applied to
                         // the key from now on.
                         sd.SetFlags(sd.ControlFlags | ControlFlags.DiscretionaryAclProtected);
 
-                        var sdSize = new byte[sd.BinaryLength];
-                        sd.GetBinaryForm(sdSize, 0);
-                        NativeCryptUtils.NCryptSetProperty(h, "Security Descr", sdSize, NativeCryptUtils.NCryptSetPropertyFlags.DACL_SECURITY_INFORMATION);
+                        var sdBytes = new byte[sd.BinaryLength];
+                        sd.GetBinaryForm(sdBytes, 0);
+                        NativeCryptUtils.NCryptSetProperty(h, "Security Descr", sdBytes, NativeCryptUtils.NCryptSetPropertyFlags.DACL_SECURITY_INFORMATION);
                     }
                 }
                 else
@@ -602,16 +602,16 @@ namespace EldeTo
                 stor.Close();
             }
 
-            X509Store folder = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            X509Store rootStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             try
             {
-                folder.Open(OpenFlags.ReadWrite);
+                rootStore.Open(OpenFlags.ReadWrite);
 
-                folder.Add(cert);
+                rootStore.Add(cert);
             }
             finally
             {
-                folder.Close();
+                rootStore.Close();
             }
         }
 
@@ -650,8 +650,8 @@ namespace EldeTo
             if (ext != null)
             {
                 var dnsNames = new List<string>();
-                var ipAdresses = new List<string>();
-                ParseASNFmtData(ext.RawData, dnsNames, ipAdresses);
+                var ipAddresses = new List<string>();
+                ParseASNFmtData(ext.RawData, dnsNames, ipAddresses);
 
                 foreach (string e in dnsNames)
                 {                    
@@ -659,7 +659,7 @@ namespace EldeTo
                         return true;
                 }
 
-                foreach (string e in ipAdresses)
+                foreach (string e in ipAddresses)
                 {
                     // IP entries are compared as text, as IPAddress.ToString formats them. An IPv6
                     // host given in another notation, such as with leading zeros, will not match.
@@ -671,7 +671,7 @@ namespace EldeTo
             return false;
         }
 
-        static void ParseASNFmtData(byte[] rawData, List<string> dnsNames, List<string> ipAdresses)
+        static void ParseASNFmtData(byte[] rawData, List<string> dnsNames, List<string> ipAddresses)
         {
             AsnReader reader = new AsnReader(rawData, AsnEncodingRules.DER);
             AsnReader sequenceReader = reader.ReadSequence();
@@ -695,9 +695,9 @@ namespace EldeTo
                             // Only 4-byte and 16-byte addresses are recorded. Other lengths, such
                             // as address/mask pairs used in name constraints, are dropped.
                             if (ip.Length == 4) // IPv4
-                                ipAdresses.Add(new System.Net.IPAddress(ip.ToArray()).ToString());
+                                ipAddresses.Add(new System.Net.IPAddress(ip).ToString());
                             else if (ip.Length == 16) // IPv6
-                                ipAdresses.Add(new System.Net.IPAddress(ip.ToArray()).ToString());
+                                ipAddresses.Add(new System.Net.IPAddress(ip).ToString());
                             break;
                         }
                     default:
@@ -716,7 +716,7 @@ namespace EldeTo
             // The name is taken only when exactly one CN appears. With zero or several, domainName
             // stays empty and is passed to Match as is.
             if (matchCollection.Count == 1 && matchCollection[0].Success)
-                domainName = matchCollection[0].Groups[1].Value.ToString();
+                domainName = matchCollection[0].Groups[1].Value;
 
             return Match(FQDN, domainName);
         }
